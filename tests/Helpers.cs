@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using Microsoft.Win32;
 using Welberen.Loader;
 using Xunit;
 
@@ -54,7 +56,12 @@ namespace Welberen.Loader.Tests
     {
         public readonly string Root = Helpers.NewFolder();
 
-        static UserFolders() { Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Helpers.NewFolder()); }
+        static UserFolders()
+        {
+            // Mono keeps the current user's registry under the home folder it read at start.
+            Type handler = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            if (handler != null) handler.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Helpers.NewFolder());
+        }
 
         public UserFolders() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root); }
 
