@@ -159,8 +159,7 @@ namespace Welberen.Loader
             try
             {
                 status.Text = "جارٍ تنزيل برنامج الشركة…"; detail.Text = "يمكنك إلغاء التنزيل قبل بدء التثبيت."; icon.Text = "↓"; progress.IsIndeterminate = false;
-                var reporter = new Progress<DownloadProgress>(progressHandler);
-                downloaded = await service.Download(release, reporter, cancellation.Token);
+                downloaded = await service.Download(release, new Progress<DownloadProgress>(progressHandler), cancellation.Token);
                 // A cancel that arrives just as the download finishes still stops the process
                 // before installing starts.
                 cancellation.Token.ThrowIfCancellationRequested();
